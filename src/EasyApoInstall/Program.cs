@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Diagnostics;
+
+// Apo Install Process
+namespace EasyApoInstall
+{
+    class Program
+    {
+        private static void DebugMessageWriteLine(string message)
+        {
+            System.Console.WriteLine(message);
+            Trace.WriteLine("[CM][EasyApoInstall] " + message);
+        }
+        static void Main(string[] args)
+        {
+            InstallApo();
+        }
+
+        static void InstallApo()
+        {
+            string baseFolder = System.AppDomain.CurrentDomain.BaseDirectory;
+            if (Directory.GetDirectories(baseFolder).Length == 0)
+            {
+                DebugMessageWriteLine("No Extension and APO folder Found! baseFolder: " + baseFolder);
+                return;
+            }
+
+            if (Directory.Exists(System.AppDomain.CurrentDomain.BaseDirectory + "01_EXTENSION") && Directory.Exists(System.AppDomain.CurrentDomain.BaseDirectory + "02_APO"))
+            {
+                CmApoDriverSetup.SetupComponent setup = new CmApoDriverSetup.SetupComponent();
+                setup.InstallComponent("Extension", System.AppDomain.CurrentDomain.BaseDirectory + "01_EXTENSION");
+                setup.InstallComponent("APO", System.AppDomain.CurrentDomain.BaseDirectory + "02_APO");
+            }
+            else
+            {
+                DebugMessageWriteLine("No Extension and APO folder Found! baseFolder: " + baseFolder);
+                return;
+            }
+
+            //Pause 3000ms
+            DebugMessageWriteLine("Sleeping 3000ms...");
+            Thread.Sleep(3000);
+
+            DebugMessageWriteLine("Program exits");
+        }
+    }
+}
