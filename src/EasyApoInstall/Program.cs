@@ -15,6 +15,13 @@ namespace EasyApoInstall
         }
         static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "/uninstall")
+            {
+                CmApoDriverSetup.SetupComponent setup = new CmApoDriverSetup.SetupComponent();
+                setup.UninstallComponent("APO", "02_APO");
+                setup.UninstallComponent("Extension", "01_EXTENSION");
+                return;
+            }
             InstallApo();
         }
 
