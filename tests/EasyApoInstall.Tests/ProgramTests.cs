@@ -9,6 +9,7 @@ namespace EasyApoInstall.Tests
     // started with the project's stubs/pnputil.exe first on PATH and a driver store of the test's own.
     public class ProgramTests : IDisposable
     {
+        private static readonly string stubs = StubsFolder();
         private readonly string folder = Path.Combine(Path.GetTempPath(), "EasyApoInstall.Tests", Guid.NewGuid().ToString("N"));
 
         public ProgramTests()
@@ -51,7 +52,7 @@ namespace EasyApoInstall.Tests
                 RedirectStandardOutput = true,
                 UseShellExecute = false
             };
-            start.Environment["PATH"] = StubsFolder() + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            start.Environment["PATH"] = stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             start.Environment["PNPUTIL_STORE"] = Path.Combine(folder, "store");
             using (Process process = Process.Start(start))
             {
@@ -68,7 +69,7 @@ namespace EasyApoInstall.Tests
 
         private string EnumDrivers()
         {
-            return Run(Path.Combine(StubsFolder(), "pnputil.exe"), "/enum-drivers");
+            return Run(Path.Combine(stubs, "pnputil.exe"), "/enum-drivers");
         }
 
         [Fact]
