@@ -34,11 +34,11 @@ namespace EasyApoInstall
                 return;
             }
 
-            if (Directory.Exists(System.AppDomain.CurrentDomain.BaseDirectory + "01_EXTENSION") && Directory.Exists(System.AppDomain.CurrentDomain.BaseDirectory + "02_APO"))
+            if (Directory.Exists(baseFolder + "01_EXTENSION") && Directory.Exists(baseFolder + "02_APO"))
             {
                 CmApoDriverSetup.SetupComponent setup = new CmApoDriverSetup.SetupComponent();
-                setup.InstallComponent("Extension", System.AppDomain.CurrentDomain.BaseDirectory + "01_EXTENSION");
-                setup.InstallComponent("APO", System.AppDomain.CurrentDomain.BaseDirectory + "02_APO");
+                setup.InstallComponent("Extension", baseFolder + "01_EXTENSION");
+                setup.InstallComponent("APO", baseFolder + "02_APO");
             }
             else
             {
