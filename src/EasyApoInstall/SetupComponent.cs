@@ -167,7 +167,7 @@ namespace CmApoDriverSetup
             string text;
             while ((text = outputFromPnputil.ReadLine()) != null)
             {
-                if ((text != null) && (text.Contains(".inf")))
+                if (text.Contains(".inf"))
                 {
                     string[] array = text.Split(new char[] { ':' });
                     if (array.Length > 1)
