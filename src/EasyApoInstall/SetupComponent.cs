@@ -169,21 +169,21 @@ namespace CmApoDriverSetup
             {
                 if (text.Contains(".inf"))
                 {
-                    string[] array = text.Split(new char[] { ':' });
+                    string[] array = text.Split(':');
                     if (array.Length > 1)
                     {
                         item.PublishedName = array[1].TrimStart();
                     }
 
                     text = outputFromPnputil.ReadLine();
-                    array = text.Split(new char[] { ':' });
+                    array = text.Split(':');
                     if (array.Length > 1)
                     {
                         item.OriginalName = array[1].TrimStart();
                     }
 
                     text = outputFromPnputil.ReadLine();
-                    array = text.Split(new char[] { ':' });
+                    array = text.Split(':');
                     if (array.Length > 1)
                     {
                         item.ProviderName = array[1].TrimStart();
@@ -193,7 +193,7 @@ namespace CmApoDriverSetup
                     text = outputFromPnputil.ReadLine();
                     text = outputFromPnputil.ReadLine();
 
-                    array = text.Split(new char[] { ':' });
+                    array = text.Split(':');
                     if (array.Length > 1)
                     {
                         item.DriverVersion = array[1].TrimStart();
