@@ -10,7 +10,7 @@ namespace EasyApoInstall
     {
         private static void DebugMessageWriteLine(string message)
         {
-            System.Console.WriteLine(message);
+            Console.WriteLine(message);
             Trace.WriteLine("[CM][EasyApoInstall] " + message);
         }
         static void Main(string[] args)
@@ -27,7 +27,7 @@ namespace EasyApoInstall
 
         static void InstallApo()
         {
-            string baseFolder = System.AppDomain.CurrentDomain.BaseDirectory;
+            string baseFolder = AppDomain.CurrentDomain.BaseDirectory;
             if (Directory.GetDirectories(baseFolder).Length == 0)
             {
                 DebugMessageWriteLine("No Extension and APO folder Found! baseFolder: " + baseFolder);

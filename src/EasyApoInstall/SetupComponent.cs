@@ -20,7 +20,7 @@ namespace CmApoDriverSetup
 
         private void DebugMessageWriteLine(string message)
         {
-            System.Console.WriteLine(message);
+            Console.WriteLine(message);
             Trace.WriteLine("[CM][SetupComponent] " + message);
         }
 
@@ -67,7 +67,7 @@ namespace CmApoDriverSetup
                 string text;
                 while ((text = result.ReadLine()) != null)
                 {
-                    System.Console.WriteLine(text);
+                    Console.WriteLine(text);
                     DebugMessageWriteLine(text);
                 }
             }
@@ -77,7 +77,7 @@ namespace CmApoDriverSetup
         // Uninstall the component
         public void UninstallComponent(string uninsName, string subFolder)
         {
-            string uninsFolder = System.AppDomain.CurrentDomain.BaseDirectory + subFolder;
+            string uninsFolder = AppDomain.CurrentDomain.BaseDirectory + subFolder;
             if (!Directory.Exists(uninsFolder))
             {
                 DebugMessageWriteLine(uninsName + " Folder Not Found: " + uninsFolder);
@@ -125,7 +125,7 @@ namespace CmApoDriverSetup
                 string text;
                 while ((text = result.ReadLine()) != null)
                 {
-                    System.Console.WriteLine(text);
+                    Console.WriteLine(text);
                     DebugMessageWriteLine(text);
                 }
             }
